@@ -1,0 +1,423 @@
+using System;
+
+namespace DaldaNo
+{
+    public class IxnoZaCSharpRenderWindow : IDisposable
+    {
+        #region public member functions
+
+        /** @brief Constructs a window list for the given number of channels.
+        *  @param [in] nCHNumber Number of channels.
+        */
+        public IxnoZaCSharpRenderWindow(int nCHNumber)
+        {
+            // All three arrays have one slot per channel. AddWindow fills them in order, and a
+            // call beyond nCHNumber throws IndexOutOfRangeException.
+            m_nCHNumber = nCHNumber;
+            m_nCurSize = 0;
+            m_hwnd = new IntPtr[nCHNumber];
+            m_nWindowWidth = new int[nCHNumber];
+            m_nWindowHeight = new int[nCHNumber];
+        }
+        public IxnoZaCSharpRenderWindow()
+        {
+            m_nCHNumber = 1;
+            m_nCurSize = 0;
+        }
+        /** @brief Add handles that hold video of each channel and video width - height
+        *  @param [in] pWindow A Windows window handle, which would been held.
+        *  @param [in] mWidth Window width.
+        *  @param [in] mHeight Window height.
+        */
+        public void AddWindow(IntPtr pWindow, int mWidth, int mHeight)
+        {
+            // m_nCurSize is both the next free slot and the count of valid entries.
+            m_hwnd[m_nCurSize] = pWindow;
+            m_nWindowWidth[m_nCurSize] = mWidth;
+            m_nWindowHeight[m_nCurSize] = mHeight;
+            ++m_nCurSize;
+        }
+
+        /** @brief Reset the number of added windows.
+        */
+        public void Clear()
+        {
+            // Only the count is reset. Old entries stay in the arrays until later AddWindow calls
+            // overwrite them.
+            m_nCurSize = 0;
+        }
+        #endregion
+
+        #region private member functions
+        protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)]bool A_0)
+        {
+            // The arrays are dropped only on an explicit Dispose. With false, nothing is released.
+            if ((A_0))
+            {
+                {
+                    ReleaseArrays();
+                }
+
+            }
+        }
+
+        private void ReleaseArrays()
+        {
+            if (null != m_hwnd)
+            {
+                m_hwnd = null;
+            }
+
+            if (null != m_nWindowWidth)
+            {
+                m_nWindowWidth = null;
+            }
+
+            if (null != m_nWindowHeight)
+            {
+                m_nWindowHeight = null;
+            }
+        }
+        #endregion
+
+        #region public properties
+        /// <summary>
+        /// This returns the internal array itself at its full length. Only the first getSize()
+        /// entries were set since the last Clear.
+        /// </summary>
+        public IntPtr[] getWindow()
+        {
+            return m_hwnd;
+        }
+        public int[] getWidth()
+        {
+            return m_nWindowWidth;
+        }
+        public int[] getHeight()
+        {
+            return m_nWindowHeight;
+        }
+        public int getSize()
+        {
+            return m_nCurSize;
+        }
+        #endregion
+
+        #region data members
+        private IntPtr[] m_hwnd;
+        private int[] m_nWindowWidth;
+        private int[] m_nWindowHeight;
+        private int m_nCHNumber;
+        private int m_nCurSize;
+        #endregion
+
+        public void Dispose()
+        {
+            Dispose(true);
+            // Dispose has already done all the cleanup, so finalization is not needed.
+            GC.SuppressFinalize(this);
+        }
+
+
+    }
+
+
+    public class IxnoZaRenderer : IDisposable
+    {
+        #region public member functions
+
+
+        public IxnoZaRenderer() : base()
+        {
+
+        }
+
+        public unsafe int GetTimeStampLast(int nIndex)
+        {
+
+            return Module1.GetTimeStampLast(m_render, nIndex);
+        }
+        public unsafe int GetTimeStamp(int nIndex)
+        {
+            return Module1.GetTimeStamp(m_render, nIndex);
+        }
+
+        [return: global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)]
+        public unsafe bool CheckAvailableHardDrive(int nHDNum)
+        {
+            return Module1.CheckAvailableHardDrive(m_render, nHDNum);
+        }
+        /** @brief IRF convert to mp4.
+        *  @param [in] sPath IRF file path.
+        *  @param [in] sFileName convert to mp4 file name.
+        */
+        public unsafe void DoConvertIRFMP4(string sPath, string sFileName)
+        {
+            if (null == m_render)
+            {
+                // The native renderer is created lazily on first use. Raw storage is allocated
+                // first and then constructed in place, and m_render is set only after construction
+                // returns.
+                IxnoZaCSharpRenderer* emRender = (IxnoZaCSharpRenderer*)Module1.new_(33199656u);
+                bool constructed = false;
+                IxnoZaCSharpRenderer* created;
+                try
+                {
+                    created = (null != emRender) ? Module1.ConstructRenderer(emRender) : null;
+                    constructed = true;
+                }
+                finally
+                {
+                    // This is reached only when ConstructRenderer threw, so the raw storage is
+                    // returned here instead of being left allocated with no owner.
+                    if (!constructed)
+                    {
+                        Module1.delete((void*)emRender);
+                    }
+                }
+                m_render = created;
+            }
+
+            // The native converter takes ANSI char pointers, so the path is copied to unmanaged
+            // memory. Characters outside the ANSI code page may not survive the conversion.
+            IntPtr pathHandle = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(sPath);
+
+            void* pathPtr = (void*)pathHandle;
+            // The pointer is kept in caPath so that FreeResources can release the buffer with
+            // FreeHGlobal.
+            caPath = (sbyte*)pathPtr;
+            void* fileNamePtr = (void*)System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(sFileName);
+            caFileName = (sbyte*)fileNamePtr;
+            Module1.ConvertIrfToMP4(m_render, caPath, (sbyte*)fileNamePtr);
+        }
+        /** @brief HD convert to mp4.
+        *  @param [in] sPath HD file path.
+        *  @param [in] n64TimeStampStart start time - TimeStamp.
+        *  @param [in] n64TimeStampEnd   end time - TimeStamp.
+        *  @param [in] nDurationPerFile MP4 file duration.
+        */
+        public unsafe void DoConvertHDMP4(string sPath, long n64TimeStampStart, long n64TimeStampEnd, int nDurationPerFile)
+        {
+            if (null == m_render)
+            {
+                IxnoZaCSharpRenderer* emRender = (IxnoZaCSharpRenderer*)Module1.new_(33199656u);
+                bool constructed = false;
+                IxnoZaCSharpRenderer* created;
+                try
+                {
+                    created = (null != emRender) ? Module1.ConstructRenderer(emRender) : null;
+                    constructed = true;
+                }
+                finally
+                {
+                    if (!constructed)
+                    {
+                        Module1.delete((void*)emRender);
+                    }
+                }
+                m_render = created;
+            }
+
+            void* pathPtr = (void*)System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(sPath);
+            caPath = (sbyte*)pathPtr;
+            Module1.ConvertHDToMP4(m_render, (sbyte*)pathPtr, n64TimeStampStart, n64TimeStampEnd, nDurationPerFile);
+        }
+        /** @brief Progress.
+        *  @return Progress, or 0 when there is no renderer.
+        */
+        public unsafe long ReadCurrentProgress()
+        {
+            // This returns 0 both before any conversion and after StopHD or StopIRF have destroyed
+            // the renderer.
+            IxnoZaCSharpRenderer* render = m_render;
+            if (null == render)
+            {
+
+                return 0L;
+            }
+
+            return Module1.ReadCurrentProgress(render);
+        }
+        /** @brief Open HD file.
+        *  @param [in] nHDNum HD number.
+        */
+        public unsafe void OpenHD(int nHDNum)
+        {
+            if (null == m_render)
+            {
+                IxnoZaCSharpRenderer* emRender = (IxnoZaCSharpRenderer*)Module1.new_(33199656u);
+                bool constructed = false;
+                IxnoZaCSharpRenderer* created;
+                try
+                {
+                    created = (null != emRender) ? Module1.ConstructRenderer(emRender) : null;
+                    constructed = true;
+                }
+                finally
+                {
+                    if (!constructed)
+                    {
+                        Module1.delete((void*)emRender);
+                    }
+                }
+                m_render = created;
+            }
+            Module1.OpenHD(m_render, nHDNum);
+        }
+        /** @brief Scan number of available hard disk.
+        */
+        public unsafe int DoScanHD()
+        {
+            return Module1.DoScanHD(m_render);
+        }
+        /** @brief Stop action.
+        */
+        public unsafe void Stop()
+        {
+
+            // With no renderer this does nothing. Unlike StopHD and StopIRF, it keeps the renderer
+            // alive.
+            IxnoZaCSharpRenderer* render = m_render;
+            if (null == render)
+            {
+
+                return;
+            }
+
+            Module1.Stop(render);
+
+        }
+
+        public unsafe void onlyCloseHandle()
+        {
+            Module1.onlyCloseHandle(m_render);
+        }
+
+        public unsafe void StopHD()
+        {
+            IxnoZaCSharpRenderer* render = m_render;
+            if (null == render)
+            {
+
+                return;
+            }
+
+            Module1.StopHD(render);
+            IxnoZaCSharpRenderer* emRender = m_render;
+            if (null != emRender)
+            {
+                // After stopping, the renderer is destroyed and m_render is cleared, so the next
+                // OpenHD or DoConvert call builds a new one.
+                Module1.DestroyRenderer(emRender);
+                Module1.delete((void*)emRender);
+            }
+
+            m_render = null;
+
+
+        }
+        public unsafe void StopIRF()
+        {
+            IxnoZaCSharpRenderer* render = m_render;
+            if (null == render)
+            {
+
+                return;
+            }
+
+            // The same rule as StopHD applies: the renderer does not outlive the stop, and the
+            // next conversion starts from a fresh instance.
+            Module1.StopIRF(render);
+            IxnoZaCSharpRenderer* emRender = m_render;
+            if (null != emRender)
+            {
+                Module1.DestroyRenderer(emRender);
+                Module1.delete((void*)emRender);
+            }
+            
+
+            m_render = null;
+
+
+        }
+        /** @brief actively read one pack of frame data.
+        *  @param [int] bIsHQ whether I need to read HQ stream.
+        */
+        public unsafe void ReadHQ([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)] bool bIsHQ)
+        {
+            IxnoZaCSharpRenderer* render = m_render;
+            if (null == render)
+            {
+
+                return;
+            }
+
+            Module1.ReadHQ(render, bIsHQ);
+        }
+        /** @brief Resized render.
+        *  @param [in] isResized Whether need to be resized.
+        *  @param [in] nChannel Channel.
+        */
+        public unsafe void Resize([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)] bool isResized, int nChannel)
+        {
+            Module1.Resize(m_render, isResized, nChannel);
+        }
+        public unsafe void SetSpeed(double dSpeed)
+        {
+            IxnoZaCSharpRenderer* render = m_render;
+            if (null == render)
+            {
+
+                return;
+            }
+
+            Module1.SetSpeed(render, dSpeed);
+        }
+        #endregion
+
+        #region private member functions
+        /// <summary>
+        /// The native renderer and the path buffer are released only when Dispose() is called,
+        /// because this class declares no finalizer.
+        /// </summary>
+        protected virtual unsafe void Dispose([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0)
+        {
+            if ((A_0))
+            {
+                {
+                    FreeResources();
+                }
+
+            }
+        }
+        private unsafe void FreeResources()
+        {
+            IxnoZaCSharpRenderer* emRender = m_render;
+            if (null != emRender)
+            {
+                // Teardown must run before the storage is freed, because the renderer is still
+                // used during DestroyRenderer.
+                Module1.DestroyRenderer(emRender);
+                Module1.delete((void*)emRender);
+                m_render = null;
+            }
+
+            // caPath is reset to null so that a second call does not free the same block again.
+            System.IntPtr pathHandle = new System.IntPtr(caPath);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(pathHandle);
+            caPath = null;
+
+        }
+        #endregion
+        #region data members
+        public unsafe IxnoZaCSharpRenderer* m_render;
+        public unsafe sbyte* caPath;
+        public unsafe sbyte* caFileName;
+        #endregion
+        public void Dispose()
+        {
+            Dispose(true);
+            GC.SuppressFinalize(this);
+        }
+    }
+}
