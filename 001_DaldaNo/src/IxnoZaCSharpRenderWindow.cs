@@ -222,6 +222,41 @@ namespace DaldaNo
             caPath = (sbyte*)pathPtr;
             Module1.ConvertHDToMP4(m_render, (sbyte*)pathPtr, n64TimeStampStart, n64TimeStampEnd, nDurationPerFile);
         }
+        /** @brief Play IRF file into the render windows.
+        *  @param [in] pWindow Windows that hold video of each channel.
+        *  @param [in] sPath IRF file path.
+        */
+        public unsafe void DoRenderIRF(IxnoZaCSharpRenderWindow pWindow, string sPath)
+        {
+            if (null == m_render)
+            {
+                IxnoZaCSharpRenderer* emRender = (IxnoZaCSharpRenderer*)Module1.new_(33199656u);
+                bool constructed = false;
+                IxnoZaCSharpRenderer* created;
+                try
+                {
+                    created = (null != emRender) ? Module1.ConstructRenderer(emRender) : null;
+                    constructed = true;
+                }
+                finally
+                {
+                    if (!constructed)
+                    {
+                        Module1.delete((void*)emRender);
+                    }
+                }
+                m_render = created;
+            }
+
+            void* pathPtr = (void*)System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(sPath);
+            caPath = (sbyte*)pathPtr;
+            fixed (IntPtr* pHwnd = pWindow.getWindow())
+            fixed (int* pWidth = pWindow.getWidth())
+            fixed (int* pHeight = pWindow.getHeight())
+            {
+                Module1.RenderIRF(m_render, pHwnd, pWidth, pHeight, pWindow.getSize(), (sbyte*)pathPtr);
+            }
+        }
         /** @brief Progress.
         *  @return Progress, or 0 when there is no renderer.
         */
