@@ -253,7 +253,9 @@ namespace iFileplay2
 
         private void OnSelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            m_nComboIndex = ComboHD.SelectedIndex;
+            // The combo lists only the drives that are there, so the drive number comes from the
+            // item's name (HD1 is drive 0), not from the item's position.
+            m_nComboIndex = (-1 == ComboHD.SelectedIndex) ? -1 : int.Parse(((string)ComboHD.SelectedItem).Substring(2)) - 1;
 
             if (-1 != m_nComboIndex)
             {
