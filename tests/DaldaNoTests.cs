@@ -144,6 +144,13 @@ namespace Tests
                 Assert.Equal(new[] { 70, 30 }, windows.getWidth());
                 Assert.Equal(new[] { 80, 40 }, windows.getHeight());
             }
+            using (IxnoZaCSharpRenderWindow single = new IxnoZaCSharpRenderWindow())
+            {
+                single.AddWindow(new IntPtr(5), 90, 100);
+
+                Assert.Equal(new[] { new IntPtr(5) }, single.getWindow());
+                Assert.Throws<IndexOutOfRangeException>(() => single.AddWindow(new IntPtr(6), 90, 100));
+            }
         }
     }
 }

@@ -35,5 +35,40 @@ namespace Tests
             Assert.True(result.Cancelled);
             Assert.False(bJobEnded);
         }
+
+        /// <summary>
+        /// Runs the job on the caller's thread, so that the test knows what that thread does next.
+        /// </summary>
+        private class DirectWorker : IxnoZaBackgroundThread
+        {
+            public void RunHere()
+            {
+                OnDoWork(new DoWorkEventArgs(null));
+            }
+        }
+
+        [Fact]
+        public void Abort_AfterTheJobEnded_LeavesItsThreadAlone()
+        {
+            DirectWorker worker = new DirectWorker();
+            ManualResetEventSlim jobEnded = new ManualResetEventSlim();
+            ManualResetEventSlim release = new ManualResetEventSlim();
+            bool bLaterWorkEnded = false;
+            Thread thread = new Thread(() =>
+            {
+                worker.RunHere();
+                jobEnded.Set();
+                release.Wait();
+                bLaterWorkEnded = true;
+            });
+            thread.Start();
+            jobEnded.Wait();
+
+            worker.Abort();
+            release.Set();
+
+            Assert.True(thread.Join(5000));
+            Assert.True(bLaterWorkEnded);
+        }
     }
 }

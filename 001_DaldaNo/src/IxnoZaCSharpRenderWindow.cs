@@ -23,6 +23,9 @@ namespace DaldaNo
         {
             m_nCHNumber = 1;
             m_nCurSize = 0;
+            m_hwnd = new IntPtr[m_nCHNumber];
+            m_nWindowWidth = new int[m_nCHNumber];
+            m_nWindowHeight = new int[m_nCHNumber];
         }
         /** @brief Add handles that hold video of each channel and video width - height
         *  @param [in] pWindow A Windows window handle, which would been held.
@@ -183,10 +186,12 @@ namespace DaldaNo
             IntPtr pathHandle = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(sPath);
 
             void* pathPtr = (void*)pathHandle;
-            // The pointer is kept in caPath so that FreeResources can release the buffer with
-            // FreeHGlobal.
+            // The pointer is kept in caPath so that the next call or FreeResources can release the
+            // buffer with FreeHGlobal; the same holds for caFileName.
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(new System.IntPtr(caPath));
             caPath = (sbyte*)pathPtr;
             void* fileNamePtr = (void*)System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(sFileName);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(new System.IntPtr(caFileName));
             caFileName = (sbyte*)fileNamePtr;
             Module1.ConvertIrfToMP4(m_render, caPath, (sbyte*)fileNamePtr);
         }
@@ -219,6 +224,7 @@ namespace DaldaNo
             }
 
             void* pathPtr = (void*)System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(sPath);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(new System.IntPtr(caPath));
             caPath = (sbyte*)pathPtr;
             Module1.ConvertHDToMP4(m_render, (sbyte*)pathPtr, n64TimeStampStart, n64TimeStampEnd, nDurationPerFile);
         }
@@ -249,6 +255,7 @@ namespace DaldaNo
             }
 
             void* pathPtr = (void*)System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(sPath);
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(new System.IntPtr(caPath));
             caPath = (sbyte*)pathPtr;
             fixed (IntPtr* pHwnd = pWindow.getWindow())
             fixed (int* pWidth = pWindow.getWidth())
@@ -412,8 +419,8 @@ namespace DaldaNo
 
         #region private member functions
         /// <summary>
-        /// The native renderer and the path buffer are released only when Dispose() is called,
-        /// because this class declares no finalizer.
+        /// The native renderer and the last path and file name buffers are released only when
+        /// Dispose() is called, because this class declares no finalizer.
         /// </summary>
         protected virtual unsafe void Dispose([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0)
         {
@@ -437,10 +444,13 @@ namespace DaldaNo
                 m_render = null;
             }
 
-            // caPath is reset to null so that a second call does not free the same block again.
+            // caPath and caFileName are reset to null so that a second call does not free the same
+            // blocks again.
             System.IntPtr pathHandle = new System.IntPtr(caPath);
             System.Runtime.InteropServices.Marshal.FreeHGlobal(pathHandle);
             caPath = null;
+            System.Runtime.InteropServices.Marshal.FreeHGlobal(new System.IntPtr(caFileName));
+            caFileName = null;
 
         }
         #endregion

@@ -14,18 +14,32 @@ namespace iFileplay2
         private System.Threading.Thread workerThread;
 
         /// <summary>
+        /// Guards workerThread, so that Abort and the end of a job do not interleave.
+        /// </summary>
+        private readonly object workerThreadLock = new object();
+
+        /// <summary>
         /// Raises the <see cref="E:System.ComponentModel.BackgroundWorker.DoWork" /> event.
         /// </summary>
         /// <param name="e">An <see cref="T:System.ComponentModel.DoWorkEventArgs" /> that contains the event data.</param>
         protected override void OnDoWork(DoWorkEventArgs e)
         {
-            // Records the pool thread running this job so Abort can target it; it stays set after
-            // the job ends until Abort clears it.
-            workerThread = System.Threading.Thread.CurrentThread;
+            // Records the pool thread running this job so Abort can target it; it is cleared when
+            // the job ends, or by Abort.
+            lock (workerThreadLock)
+            {
+                workerThread = System.Threading.Thread.CurrentThread;
+            }
             
             try
             {
                 base.OnDoWork(e);
+                // Cleared inside the try, so that an Abort that comes just before is still caught
+                // below, and none can reach the pool thread's later work.
+                lock (workerThreadLock)
+                {
+                    workerThread = null;
+                }
             }catch(System.Threading.ThreadAbortException)
             {
                 // A thread abort is rethrown at the end of a catch unless reset, so the job is
@@ -40,13 +54,15 @@ namespace iFileplay2
         /// </summary>
         public void Abort()
         {
-            
-            if (workerThread != null)
+            lock (workerThreadLock)
             {
-                // Only a thread that has run OnDoWork can be aborted; before the first run this
-                // does nothing.
-                workerThread.Abort();
-                workerThread = null;
+                if (workerThread != null)
+                {
+                    // Only a thread that is running OnDoWork can be aborted; before a run or after
+                    // it has ended this does nothing.
+                    workerThread.Abort();
+                    workerThread = null;
+                }
             }
 
         }

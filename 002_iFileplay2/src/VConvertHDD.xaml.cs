@@ -160,15 +160,15 @@ namespace iFileplay2
             {
                 DoReinitCppRenderer();
             }
-            // The combo is refilled through the dispatcher because this is also reached from the
-            // watcher thread.
+            // The combo is refilled through its dispatcher; every caller is on the UI thread.
             ComboHD.Dispatcher.Invoke(new DoCheckAvailableUSBCallback(this.DoCheckAvailableUSB), new object[] { });
 
         }
 
         /// <summary>
-        /// This runs on the WMI watcher thread. While a conversion runs, the rescan is only flagged
-        /// and is done in AfterFinishConverted.
+        /// The WMI watchers' handlers post this to the UI thread, so that it cannot interleave with
+        /// a Convert click. While a conversion runs, the rescan is only flagged and is done in
+        /// AfterFinishConverted.
         /// </summary>
         private void DoUSBPlugOrUnplug()
         {
@@ -412,9 +412,9 @@ namespace iFileplay2
                 }
 
                 System.Console.WriteLine("{0}: {1}", "Start converting Time :", DateTime.Now.ToString());
-                m_nDurationPerFile = UpDownDuration.Value.Value;
-                // Durations below 10 minutes are raised to 10, then converted to seconds. For
-                // example, 30 becomes 1800.
+                m_nDurationPerFile = UpDownDuration.Value.GetValueOrDefault();
+                // Durations below 10 minutes, or an empty box, are raised to 10, then converted to
+                // seconds. For example, 30 becomes 1800.
                 m_nDurationPerFile = m_nDurationPerFile <= 10 ? 10 : m_nDurationPerFile;
                 m_nDurationPerFile *= 60;
 
@@ -424,8 +424,11 @@ namespace iFileplay2
                     Trace.Write("Thread busy, waiting...");
                     m_ConvertThread.CancelAsync();
                     // This blocks until DoStop or AfterFinishConverted sets m_resetEvent. The busy
-                    // worker is then replaced by a fresh one instead of being reused.
+                    // worker is then replaced by a fresh one instead of being reused, and its late
+                    // completion no longer runs AfterFinishConverted, which would stop this new
+                    // conversion.
                     m_resetEvent.WaitOne();
+                    m_ConvertThread.RunWorkerCompleted -= new RunWorkerCompletedEventHandler(AfterFinishConverted);
                     System.Threading.Thread.Sleep(10);
                     DoInitConvertThread();
                 }
@@ -543,12 +546,12 @@ namespace iFileplay2
 
         private void USBPlugged(object sender, EventArrivedEventArgs e)
         {
-            DoUSBPlugOrUnplug();
+            Dispatcher.BeginInvoke(new DoCheckAvailableUSBCallback(this.DoUSBPlugOrUnplug));
         }
 
         private void USBUnPlugged(object sender, EventArrivedEventArgs e)
         {
-            DoUSBPlugOrUnplug();
+            Dispatcher.BeginInvoke(new DoCheckAvailableUSBCallback(this.DoUSBPlugOrUnplug));
         }
 
         private void ListenUSBPlugUplug(object sender, DoWorkEventArgs e)

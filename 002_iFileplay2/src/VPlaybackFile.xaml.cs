@@ -167,12 +167,9 @@ namespace iFileplay2
         /// </summary>
         private Rect GetBorderRectangle(Border element)
         {
-            Point p0 = element.PointToScreen(new Point(0, 0));
-            Point p1 = this.PointToScreen(new Point(0, 0));
-            // Subtracting the window's screen origin turns screen coordinates into window
-            // coordinates; e.g. a tile at screen (300,200) in a window at (100,50) maps to
-            // (200,150).
-            p0 = new Point(p0.X - p1.X, p0.Y - p1.Y);
+            // TranslatePoint gives window coordinates in device-independent units, as GetPosition
+            // does, whatever the display scaling.
+            Point p0 = element.TranslatePoint(new Point(0, 0), this);
             return new Rect(p0.X, p0.Y, element.ActualWidth, element.ActualHeight);
         }
 
@@ -279,6 +276,8 @@ namespace iFileplay2
                 //Stop should dispose the Borders and cameras
                 m_renderermp4.Stop();
                 m_renderermp4.StopIRF();
+                // The cancel covers a worker that has not started yet; Abort, one that has.
+                m_RenderThread.CancelAsync();
                 m_RenderThread.Abort();
                 m_RenderThread.Dispose();
                 //cleanup window
@@ -303,7 +302,14 @@ namespace iFileplay2
             }
 
             m_sPath = sPath;
+            // The renderer is created here, before the worker starts, so that a Stop clicked at
+            // once finds it and stops the playback.
+            if (null == m_renderermp4)
+            {
+                m_renderermp4 = new IxnoZaRenderer();
+            }
             m_RenderThread = new IxnoZaBackgroundThread();
+            m_RenderThread.WorkerSupportsCancellation = true;
             m_RenderThread.DoWork += new DoWorkEventHandler(DoRender);
             m_RenderThread.RunWorkerCompleted += new RunWorkerCompletedEventHandler(AfterFinishRender);
             m_RenderThread.RunWorkerAsync();
@@ -324,8 +330,12 @@ namespace iFileplay2
         //below code can render the video to screen
         private void DoRender(object sender, DoWorkEventArgs e)
         {
-            // This runs on the background thread, and the renderer is created lazily here, so
-            // m_renderermp4 stays null until playback has started.
+            // This runs on the background thread; Button_Playback_Click has already created the
+            // renderer, unless a Stop came first.
+            if (((IxnoZaBackgroundThread)sender).CancellationPending)
+            {
+                return;
+            }
             if (null == m_renderermp4)
             {
                 m_renderermp4 = new IxnoZaRenderer();
