@@ -1,4 +1,5 @@
 using System;
+using System.Runtime.InteropServices;
 
 namespace DaldaNo
 {
@@ -29,15 +30,15 @@ namespace DaldaNo
         }
         /** @brief Add handles that hold video of each channel and video width - height
         *  @param [in] pWindow A Windows window handle, which would been held.
-        *  @param [in] mWidth Window width.
-        *  @param [in] mHeight Window height.
+        *  @param [in] nWidth Window width.
+        *  @param [in] nHeight Window height.
         */
-        public void AddWindow(IntPtr pWindow, int mWidth, int mHeight)
+        public void AddWindow(IntPtr pWindow, int nWidth, int nHeight)
         {
             // m_nCurSize is both the next free slot and the count of valid entries.
             m_hwnd[m_nCurSize] = pWindow;
-            m_nWindowWidth[m_nCurSize] = mWidth;
-            m_nWindowHeight[m_nCurSize] = mHeight;
+            m_nWindowWidth[m_nCurSize] = nWidth;
+            m_nWindowHeight[m_nCurSize] = nHeight;
             ++m_nCurSize;
         }
 
@@ -52,15 +53,12 @@ namespace DaldaNo
         #endregion
 
         #region private member functions
-        protected virtual void Dispose([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)]bool A_0)
+        protected virtual void Dispose(bool disposing)
         {
             // The arrays are dropped only on an explicit Dispose. With false, nothing is released.
-            if ((A_0))
+            if (disposing)
             {
-                {
-                    ReleaseArrays();
-                }
-
+                ReleaseArrays();
             }
         }
 
@@ -130,7 +128,7 @@ namespace DaldaNo
         #region public member functions
 
 
-        public IxnoZaRenderer() : base()
+        public IxnoZaRenderer()
         {
 
         }
@@ -145,7 +143,6 @@ namespace DaldaNo
             return Module1.GetTimeStamp(m_render, nIndex);
         }
 
-        [return: global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)]
         public unsafe bool CheckAvailableHardDrive(int nHDNum)
         {
             return Module1.CheckAvailableHardDrive(m_render, nHDNum);
@@ -175,7 +172,7 @@ namespace DaldaNo
                     // returned here instead of being left allocated with no owner.
                     if (!constructed)
                     {
-                        Module1.delete((void*)emRender);
+                        Module1.delete(emRender);
                     }
                 }
                 m_render = created;
@@ -183,17 +180,15 @@ namespace DaldaNo
 
             // The native converter takes ANSI char pointers, so the path is copied to unmanaged
             // memory. Characters outside the ANSI code page may not survive the conversion.
-            IntPtr pathHandle = System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(sPath);
-
-            void* pathPtr = (void*)pathHandle;
+            sbyte* pathPtr = (sbyte*)Marshal.StringToHGlobalAnsi(sPath);
             // The pointer is kept in caPath so that the next call or FreeResources can release the
             // buffer with FreeHGlobal; the same holds for caFileName.
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new System.IntPtr(caPath));
-            caPath = (sbyte*)pathPtr;
-            void* fileNamePtr = (void*)System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(sFileName);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new System.IntPtr(caFileName));
-            caFileName = (sbyte*)fileNamePtr;
-            Module1.ConvertIrfToMP4(m_render, caPath, (sbyte*)fileNamePtr);
+            Marshal.FreeHGlobal(new IntPtr(caPath));
+            caPath = pathPtr;
+            sbyte* fileNamePtr = (sbyte*)Marshal.StringToHGlobalAnsi(sFileName);
+            Marshal.FreeHGlobal(new IntPtr(caFileName));
+            caFileName = fileNamePtr;
+            Module1.ConvertIrfToMP4(m_render, caPath, caFileName);
         }
         /** @brief HD convert to mp4.
         *  @param [in] sPath HD file path.
@@ -217,16 +212,16 @@ namespace DaldaNo
                 {
                     if (!constructed)
                     {
-                        Module1.delete((void*)emRender);
+                        Module1.delete(emRender);
                     }
                 }
                 m_render = created;
             }
 
-            void* pathPtr = (void*)System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(sPath);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new System.IntPtr(caPath));
-            caPath = (sbyte*)pathPtr;
-            Module1.ConvertHDToMP4(m_render, (sbyte*)pathPtr, n64TimeStampStart, n64TimeStampEnd, nDurationPerFile);
+            sbyte* pathPtr = (sbyte*)Marshal.StringToHGlobalAnsi(sPath);
+            Marshal.FreeHGlobal(new IntPtr(caPath));
+            caPath = pathPtr;
+            Module1.ConvertHDToMP4(m_render, caPath, n64TimeStampStart, n64TimeStampEnd, nDurationPerFile);
         }
         /** @brief Play IRF file into the render windows.
         *  @param [in] pWindow Windows that hold video of each channel.
@@ -248,20 +243,20 @@ namespace DaldaNo
                 {
                     if (!constructed)
                     {
-                        Module1.delete((void*)emRender);
+                        Module1.delete(emRender);
                     }
                 }
                 m_render = created;
             }
 
-            void* pathPtr = (void*)System.Runtime.InteropServices.Marshal.StringToHGlobalAnsi(sPath);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new System.IntPtr(caPath));
-            caPath = (sbyte*)pathPtr;
+            sbyte* pathPtr = (sbyte*)Marshal.StringToHGlobalAnsi(sPath);
+            Marshal.FreeHGlobal(new IntPtr(caPath));
+            caPath = pathPtr;
             fixed (IntPtr* pHwnd = pWindow.getWindow())
             fixed (int* pWidth = pWindow.getWidth())
             fixed (int* pHeight = pWindow.getHeight())
             {
-                Module1.RenderIRF(m_render, pHwnd, pWidth, pHeight, pWindow.getSize(), (sbyte*)pathPtr);
+                Module1.RenderIRF(m_render, pHwnd, pWidth, pHeight, pWindow.getSize(), caPath);
             }
         }
         /** @brief Progress.
@@ -299,7 +294,7 @@ namespace DaldaNo
                 {
                     if (!constructed)
                     {
-                        Module1.delete((void*)emRender);
+                        Module1.delete(emRender);
                     }
                 }
                 m_render = created;
@@ -351,7 +346,7 @@ namespace DaldaNo
                 // After stopping, the renderer is destroyed and m_render is cleared, so the next
                 // OpenHD or DoConvert call builds a new one.
                 Module1.DestroyRenderer(emRender);
-                Module1.delete((void*)emRender);
+                Module1.delete(emRender);
             }
 
             m_render = null;
@@ -374,7 +369,7 @@ namespace DaldaNo
             if (null != emRender)
             {
                 Module1.DestroyRenderer(emRender);
-                Module1.delete((void*)emRender);
+                Module1.delete(emRender);
             }
             
 
@@ -385,7 +380,7 @@ namespace DaldaNo
         /** @brief actively read one pack of frame data.
         *  @param [int] bIsHQ whether I need to read HQ stream.
         */
-        public unsafe void ReadHQ([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)] bool bIsHQ)
+        public unsafe void ReadHQ(bool bIsHQ)
         {
             IxnoZaCSharpRenderer* render = m_render;
             if (null == render)
@@ -400,7 +395,7 @@ namespace DaldaNo
         *  @param [in] isResized Whether need to be resized.
         *  @param [in] nChannel Channel.
         */
-        public unsafe void Resize([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)] bool isResized, int nChannel)
+        public unsafe void Resize(bool isResized, int nChannel)
         {
             Module1.Resize(m_render, isResized, nChannel);
         }
@@ -422,14 +417,11 @@ namespace DaldaNo
         /// The native renderer and the last path and file name buffers are released only when
         /// Dispose() is called, because this class declares no finalizer.
         /// </summary>
-        protected virtual unsafe void Dispose([global::System.Runtime.InteropServices.MarshalAs(global::System.Runtime.InteropServices.UnmanagedType.U1)] bool A_0)
+        protected virtual unsafe void Dispose(bool disposing)
         {
-            if ((A_0))
+            if (disposing)
             {
-                {
-                    FreeResources();
-                }
-
+                FreeResources();
             }
         }
         private unsafe void FreeResources()
@@ -440,16 +432,15 @@ namespace DaldaNo
                 // Teardown must run before the storage is freed, because the renderer is still
                 // used during DestroyRenderer.
                 Module1.DestroyRenderer(emRender);
-                Module1.delete((void*)emRender);
+                Module1.delete(emRender);
                 m_render = null;
             }
 
             // caPath and caFileName are reset to null so that a second call does not free the same
             // blocks again.
-            System.IntPtr pathHandle = new System.IntPtr(caPath);
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(pathHandle);
+            Marshal.FreeHGlobal(new IntPtr(caPath));
             caPath = null;
-            System.Runtime.InteropServices.Marshal.FreeHGlobal(new System.IntPtr(caFileName));
+            Marshal.FreeHGlobal(new IntPtr(caFileName));
             caFileName = null;
 
         }
