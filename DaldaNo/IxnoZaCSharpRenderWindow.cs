@@ -136,16 +136,16 @@ namespace DaldaNo
         public unsafe int GetTimeStampLast(int nIndex)
         {
 
-            return Module1.GetTimeStampLast(m_render, nIndex);
+            return NativeMethods.GetTimeStampLast(m_render, nIndex);
         }
         public unsafe int GetTimeStamp(int nIndex)
         {
-            return Module1.GetTimeStamp(m_render, nIndex);
+            return NativeMethods.GetTimeStamp(m_render, nIndex);
         }
 
         public unsafe bool CheckAvailableHardDrive(int nHDNum)
         {
-            return Module1.CheckAvailableHardDrive(m_render, nHDNum);
+            return NativeMethods.CheckAvailableHardDrive(m_render, nHDNum);
         }
         /** @brief IRF convert to mp4.
         *  @param [in] sPath IRF file path.
@@ -158,12 +158,12 @@ namespace DaldaNo
                 // The native renderer is created lazily on first use. Raw storage is allocated
                 // first and then constructed in place, and m_render is set only after construction
                 // returns.
-                IxnoZaCSharpRenderer* emRender = (IxnoZaCSharpRenderer*)Module1.new_(33199656u);
+                IxnoZaCSharpRenderer* emRender = (IxnoZaCSharpRenderer*)NativeMethods.new_(33199656u);
                 bool constructed = false;
                 IxnoZaCSharpRenderer* created;
                 try
                 {
-                    created = (null != emRender) ? Module1.ConstructRenderer(emRender) : null;
+                    created = (null != emRender) ? NativeMethods.ConstructRenderer(emRender) : null;
                     constructed = true;
                 }
                 finally
@@ -172,7 +172,7 @@ namespace DaldaNo
                     // returned here instead of being left allocated with no owner.
                     if (!constructed)
                     {
-                        Module1.delete(emRender);
+                        NativeMethods.delete(emRender);
                     }
                 }
                 m_render = created;
@@ -188,7 +188,7 @@ namespace DaldaNo
             sbyte* fileNamePtr = (sbyte*)Marshal.StringToHGlobalAnsi(sFileName);
             Marshal.FreeHGlobal(new IntPtr(caFileName));
             caFileName = fileNamePtr;
-            Module1.ConvertIrfToMP4(m_render, caPath, caFileName);
+            NativeMethods.ConvertIrfToMP4(m_render, caPath, caFileName);
         }
         /** @brief HD convert to mp4.
         *  @param [in] sPath HD file path.
@@ -200,19 +200,19 @@ namespace DaldaNo
         {
             if (null == m_render)
             {
-                IxnoZaCSharpRenderer* emRender = (IxnoZaCSharpRenderer*)Module1.new_(33199656u);
+                IxnoZaCSharpRenderer* emRender = (IxnoZaCSharpRenderer*)NativeMethods.new_(33199656u);
                 bool constructed = false;
                 IxnoZaCSharpRenderer* created;
                 try
                 {
-                    created = (null != emRender) ? Module1.ConstructRenderer(emRender) : null;
+                    created = (null != emRender) ? NativeMethods.ConstructRenderer(emRender) : null;
                     constructed = true;
                 }
                 finally
                 {
                     if (!constructed)
                     {
-                        Module1.delete(emRender);
+                        NativeMethods.delete(emRender);
                     }
                 }
                 m_render = created;
@@ -221,7 +221,7 @@ namespace DaldaNo
             sbyte* pathPtr = (sbyte*)Marshal.StringToHGlobalAnsi(sPath);
             Marshal.FreeHGlobal(new IntPtr(caPath));
             caPath = pathPtr;
-            Module1.ConvertHDToMP4(m_render, caPath, n64TimeStampStart, n64TimeStampEnd, nDurationPerFile);
+            NativeMethods.ConvertHDToMP4(m_render, caPath, n64TimeStampStart, n64TimeStampEnd, nDurationPerFile);
         }
         /** @brief Play IRF file into the render windows.
         *  @param [in] pWindow Windows that hold video of each channel.
@@ -231,19 +231,19 @@ namespace DaldaNo
         {
             if (null == m_render)
             {
-                IxnoZaCSharpRenderer* emRender = (IxnoZaCSharpRenderer*)Module1.new_(33199656u);
+                IxnoZaCSharpRenderer* emRender = (IxnoZaCSharpRenderer*)NativeMethods.new_(33199656u);
                 bool constructed = false;
                 IxnoZaCSharpRenderer* created;
                 try
                 {
-                    created = (null != emRender) ? Module1.ConstructRenderer(emRender) : null;
+                    created = (null != emRender) ? NativeMethods.ConstructRenderer(emRender) : null;
                     constructed = true;
                 }
                 finally
                 {
                     if (!constructed)
                     {
-                        Module1.delete(emRender);
+                        NativeMethods.delete(emRender);
                     }
                 }
                 m_render = created;
@@ -256,7 +256,7 @@ namespace DaldaNo
             fixed (int* pWidth = pWindow.getWidth())
             fixed (int* pHeight = pWindow.getHeight())
             {
-                Module1.RenderIRF(m_render, pHwnd, pWidth, pHeight, pWindow.getSize(), caPath);
+                NativeMethods.RenderIRF(m_render, pHwnd, pWidth, pHeight, pWindow.getSize(), caPath);
             }
         }
         /** @brief Progress.
@@ -273,7 +273,7 @@ namespace DaldaNo
                 return 0L;
             }
 
-            return Module1.ReadCurrentProgress(render);
+            return NativeMethods.ReadCurrentProgress(render);
         }
         /** @brief Open HD file.
         *  @param [in] nHDNum HD number.
@@ -282,30 +282,30 @@ namespace DaldaNo
         {
             if (null == m_render)
             {
-                IxnoZaCSharpRenderer* emRender = (IxnoZaCSharpRenderer*)Module1.new_(33199656u);
+                IxnoZaCSharpRenderer* emRender = (IxnoZaCSharpRenderer*)NativeMethods.new_(33199656u);
                 bool constructed = false;
                 IxnoZaCSharpRenderer* created;
                 try
                 {
-                    created = (null != emRender) ? Module1.ConstructRenderer(emRender) : null;
+                    created = (null != emRender) ? NativeMethods.ConstructRenderer(emRender) : null;
                     constructed = true;
                 }
                 finally
                 {
                     if (!constructed)
                     {
-                        Module1.delete(emRender);
+                        NativeMethods.delete(emRender);
                     }
                 }
                 m_render = created;
             }
-            Module1.OpenHD(m_render, nHDNum);
+            NativeMethods.OpenHD(m_render, nHDNum);
         }
         /** @brief Scan number of available hard disk.
         */
         public unsafe int DoScanHD()
         {
-            return Module1.DoScanHD(m_render);
+            return NativeMethods.DoScanHD(m_render);
         }
         /** @brief Stop action.
         */
@@ -321,13 +321,13 @@ namespace DaldaNo
                 return;
             }
 
-            Module1.Stop(render);
+            NativeMethods.Stop(render);
 
         }
 
         public unsafe void onlyCloseHandle()
         {
-            Module1.onlyCloseHandle(m_render);
+            NativeMethods.onlyCloseHandle(m_render);
         }
 
         public unsafe void StopHD()
@@ -339,14 +339,14 @@ namespace DaldaNo
                 return;
             }
 
-            Module1.StopHD(render);
+            NativeMethods.StopHD(render);
             IxnoZaCSharpRenderer* emRender = m_render;
             if (null != emRender)
             {
                 // After stopping, the renderer is destroyed and m_render is cleared, so the next
                 // OpenHD or DoConvert call builds a new one.
-                Module1.DestroyRenderer(emRender);
-                Module1.delete(emRender);
+                NativeMethods.DestroyRenderer(emRender);
+                NativeMethods.delete(emRender);
             }
 
             m_render = null;
@@ -364,12 +364,12 @@ namespace DaldaNo
 
             // The same rule as StopHD applies: the renderer does not outlive the stop, and the
             // next conversion starts from a fresh instance.
-            Module1.StopIRF(render);
+            NativeMethods.StopIRF(render);
             IxnoZaCSharpRenderer* emRender = m_render;
             if (null != emRender)
             {
-                Module1.DestroyRenderer(emRender);
-                Module1.delete(emRender);
+                NativeMethods.DestroyRenderer(emRender);
+                NativeMethods.delete(emRender);
             }
             
 
@@ -389,7 +389,7 @@ namespace DaldaNo
                 return;
             }
 
-            Module1.ReadHQ(render, bIsHQ);
+            NativeMethods.ReadHQ(render, bIsHQ);
         }
         /** @brief Resized render.
         *  @param [in] isResized Whether need to be resized.
@@ -397,7 +397,7 @@ namespace DaldaNo
         */
         public unsafe void Resize(bool isResized, int nChannel)
         {
-            Module1.Resize(m_render, isResized, nChannel);
+            NativeMethods.Resize(m_render, isResized, nChannel);
         }
         public unsafe void SetSpeed(double dSpeed)
         {
@@ -408,7 +408,7 @@ namespace DaldaNo
                 return;
             }
 
-            Module1.SetSpeed(render, dSpeed);
+            NativeMethods.SetSpeed(render, dSpeed);
         }
         #endregion
 
@@ -431,8 +431,8 @@ namespace DaldaNo
             {
                 // Teardown must run before the storage is freed, because the renderer is still
                 // used during DestroyRenderer.
-                Module1.DestroyRenderer(emRender);
-                Module1.delete(emRender);
+                NativeMethods.DestroyRenderer(emRender);
+                NativeMethods.delete(emRender);
                 m_render = null;
             }
 

@@ -10,8 +10,8 @@ using System.Threading;
 
 namespace DaldaNo
 {
-    /** @brief The native renderer. Its state is kept by Module1 under the renderer's address, so a
-    *  call with a renderer that is already gone finds nothing instead of reading freed memory.
+    /** @brief The native renderer. Its state is kept by NativeMethods under the renderer's address,
+    *  so a call with a renderer that is already gone finds nothing instead of reading freed memory.
     */
     public struct IxnoZaCSharpRenderer
     {
@@ -19,7 +19,7 @@ namespace DaldaNo
 
     /** @brief The native functions that IxnoZaRenderer calls.
     */
-    public static unsafe class Module1
+    public static unsafe class NativeMethods
     {
         private const int m_nBlockSize = 65536;
         /** @brief A player's pace at speed 1: one block every 40 ms. */
