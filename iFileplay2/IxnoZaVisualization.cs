@@ -40,12 +40,12 @@ namespace iFileplay2
         public IxnoZaHWND SetWindowResolutionOnChannel(int nChannel ,int nWidth,int nHeight)
         {
             m_IxnoZaHWndControl[nChannel] = new IxnoZaHWND(nWidth,nHeight);
-            return (m_IxnoZaHWndControl[nChannel]);
+            return m_IxnoZaHWndControl[nChannel];
         }
         public IxnoZaHWND GetWindowOnChannel(int nChannel)
         {
             
-            return (m_IxnoZaHWndControl[nChannel]);
+            return m_IxnoZaHWndControl[nChannel];
         }
 
         private bool isResized;

@@ -474,7 +474,7 @@ namespace iFileplay2
                         Int64 n64val = m_renderermp4.ReadCurrentProgress();
                         // The progress bar belongs to the UI thread, so the value is posted
                         // through its dispatcher. The renderer is polled every 10 ms.
-                        progress_convert.Dispatcher.Invoke(new UpdateProgressBarCallback(this.DoUpdateProgressBar), new object[] { (long)n64val });
+                        progress_convert.Dispatcher.Invoke(new UpdateProgressBarCallback(this.DoUpdateProgressBar), new object[] { n64val });
                     }
                     Thread.Sleep(10);
                 }

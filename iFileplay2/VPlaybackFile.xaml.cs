@@ -74,7 +74,7 @@ namespace iFileplay2
             m_csharpWnd = new Border[m_nMAXDEVICE];
             m_csharpLbl = new Border[m_nMAXDEVICE];
             // Sized to m_nPanelDevice rows, not to m_nMAXDEVICE channels.
-            m_csharpDPanel = new DockPanel[4];
+            m_csharpDPanel = new DockPanel[m_nPanelDevice];
 
             //Setting for hight light border 
             m_HightlightBorder = new LinearGradientBrush();
